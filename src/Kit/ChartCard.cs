@@ -428,9 +428,9 @@ namespace LanmeLio.Kit
             heading = newHeading;
             text = newText;
             primary.Visible = !string.IsNullOrEmpty(primaryText);
-            if (primary.Visible) primary.SetText(primaryText);
+            if (!string.IsNullOrEmpty(primaryText)) primary.SetText(primaryText);
             secondary.Visible = !string.IsNullOrEmpty(secondaryText);
-            if (secondary.Visible) secondary.SetText(secondaryText);
+            if (!string.IsNullOrEmpty(secondaryText)) secondary.SetText(secondaryText);
             LayoutChildren();
             Invalidate();
         }

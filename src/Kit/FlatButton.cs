@@ -16,6 +16,8 @@ namespace LanmeLio.Kit
         private string glyph;
         private bool compact;
 
+        public FlatButton(Theme theme, string text, ButtonKind kind) : this(theme, text, kind, null) { }
+
         public FlatButton(Theme theme, string text, ButtonKind kind, string glyph)
         {
             // StandardClick raises Click on a mouse-up inside the control. Selectable with TabStop
