@@ -43,6 +43,8 @@ namespace LanmeLio.Space
         private readonly ToolsCard tools;
         private readonly System.Windows.Forms.Timer ticker;
 
+        internal ScanTree Tree { get { return tree; } }
+
         private List<DriveSummary> drives = new List<DriveSummary>();
         private Dictionary<string, DiskSpec> specs = new Dictionary<string, DiskSpec>(StringComparer.OrdinalIgnoreCase);
         private ScanTree tree;
@@ -285,7 +287,7 @@ namespace LanmeLio.Space
                 if (dlg.ShowDialog(this) == DialogResult.OK) StartScan(dlg.SelectedPath, null);
         }
 
-        private void StartScan(string root, DriveSummary drive)
+        internal void StartScan(string root, DriveSummary drive)
         {
             if (scanner != null) return;
             if (demo)
@@ -349,7 +351,7 @@ namespace LanmeLio.Space
         }
 
         // Every tree shown goes through here: a finished scan, a stopped one and the demo.
-        private void ShowTree(ScanTree t)
+        internal void ShowTree(ScanTree t)
         {
             tree = t;
             dupGroups = null;
@@ -498,7 +500,7 @@ namespace LanmeLio.Space
 
         // ---------- duplicates ----------
 
-        private void FindDuplicates()
+        internal void FindDuplicates()
         {
             ScanTree t = tree;
             if (t.IsDemo) { ShowGroups(DuplicateFinder.DemoGroups(t), false); return; }
