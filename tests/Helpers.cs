@@ -50,6 +50,12 @@ namespace LanmeLio.Space.Tests
             return All(w).OfType<T>().First(c => c.Title == title);
         }
 
+        // What a card keeps to itself but paints, read as the test's way of looking at it.
+        public static T Field<T>(object card, string name)
+        {
+            return (T)card.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(card);
+        }
+
         public static string Row(KeyValueCard card, string label)
         {
             return card.Rows.First(r => r.Label == label).Value;
