@@ -415,7 +415,7 @@ namespace LanmeLio.Space
 
             foldersCard.SetItems(t.TopFolders(10).Select(d =>
                 new Item(Tone.Info, t.DName[d], t.RelPath(d)) { Glyph = Cat.FolderGlyph, Value = Fmt.Bytes(t.DSize[d]) }
-                    .WithAction("Open", null, delegate { map.ShowDir(d); })));
+                    .WithAction("Open", null, delegate { map.ShowDir(d); host.ScrollToTop(); })));
             filesCard.SetItems(t.TopFiles(10).Select(f =>
             {
                 DateTime changed = TreemapCard.TimeOf(t.FTime[f]);
