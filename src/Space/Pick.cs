@@ -218,8 +218,13 @@ namespace LanmeLio.Space
             if (ticked >= total - 1)
             {
                 e.NewValue = CheckState.Unchecked;
+                ListViewItem item = list.Items[e.Index];
                 BeginInvoke((MethodInvoker)delegate
                 {
+                    // Cleared again in case the list applied the tick despite the veto.
+                    updating = true;
+                    item.Checked = false;
+                    updating = false;
                     UpdateStatus("Keep at least one copy: the last copy of a file can't be ticked.");
                 });
             }
