@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Threading;
 using System.Windows.Forms;
 
 namespace LanmeLio.Kit
@@ -77,7 +76,6 @@ namespace LanmeLio.Kit
         private static void Report(Exception ex)
         {
             exitCode = 1;
-            Console.Error.WriteLine(ex);
             MessageBox.Show("Something went wrong and was not finished:\r\n\r\n" + (ex != null ? ex.Message : "unknown error"),
                 AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }

@@ -40,10 +40,7 @@ namespace LanmeLio.Space
         private readonly ItemsCard filesCard;
         private readonly ProgressCard dupProgress;
         private readonly ItemsCard dupCard;
-        private readonly ToolsCard tools;
         private readonly System.Windows.Forms.Timer ticker;
-
-        internal ScanTree Tree { get { return tree; } }
 
         private List<DriveSummary> drives = new List<DriveSummary>();
         private Dictionary<string, DiskSpec> specs = new Dictionary<string, DiskSpec>(StringComparer.OrdinalIgnoreCase);
@@ -101,7 +98,7 @@ namespace LanmeLio.Space
             dupProgress = Add(new ProgressCard(theme, "Duplicate files"));
             dupProgress.AddAction("Stop", ButtonKind.Secondary, null, delegate { if (finder != null) finder.Stop(); });
             dupCard = Add(new ItemsCard(theme, "Duplicate files") { Span = 6 });
-            tools = Add(new ToolsCard(theme, this));
+            Add(new ToolsCard(theme, this));
             foreach (CardBase c in new CardBase[] { drivesCard, scanProgress, scanNotice, actionNotice, map, scanCard, driveCard,
                                                     upgradeCard, typesCard, quickCard, foldersCard, filesCard, dupProgress, dupCard })
                 Toggle(c, false);
@@ -112,6 +109,8 @@ namespace LanmeLio.Space
             // The demo opens on its results at once, the same way a finished scan shows.
             if (demo) ShowTree(DemoData.Build());
         }
+
+        internal ScanTree Tree { get { return tree; } }
 
         private T Add<T>(T card) where T : CardBase
         {
