@@ -42,6 +42,17 @@ namespace LanmeLio.Space.Tests
                 Assert.Contains("1000 GB", Helpers.Field<string>(cta, "heading"));
                 Assert.StartsWith("C: is a 512 GB NVMe SSD. The next size up is 1000 GB.", Helpers.Field<string>(cta, "text"));
                 Assert.NotNull(cta.PrimaryAction);
+
+                // A drive sold at a standard size grows to the next one, not to its own.
+                ScanTree t = DemoData.Build();
+                t.DriveTotal = 1000204886016L;
+                w.ShowTree(t);
+                Assert.Contains("The next size up is 2000 GB", Helpers.Field<string>(cta, "text"));
+
+                // Nothing is sold above 8000 GB, so an 8 TB drive gets no card.
+                t.DriveTotal = 8001563222016L;
+                w.ShowTree(t);
+                Assert.False(cta.Visible);
             }
         }
 

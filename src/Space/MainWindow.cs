@@ -430,10 +430,12 @@ namespace LanmeLio.Space
         private void ShowUpgrade(ScanTree t)
         {
             bool show = t.IsDriveRoot && t.DriveTotal > 0;
+            int size = show ? Drives.RoundToStandard(t.DriveTotal) : 0;
+            int next = Drives.NextSize(size + 1);
+            // Past the largest standard size there is nothing to grow to.
+            show = show && next > size;
             Toggle(upgradeCard, show);
             if (!show) return;
-            int size = Drives.RoundToStandard(t.DriveTotal);
-            int next = Drives.NextSize(size);
             DriveSummary d = DriveOf(t);
             DiskSpec spec;
             specs.TryGetValue(t.DriveName.Substring(0, 1), out spec);
