@@ -59,7 +59,7 @@ namespace LanmeLio.Space
         public const byte FlagUnreadable = 1;
         public const byte FlagRemoved = 2;
         public const byte FlagGone = 4;
-        public const byte FlagPartial = 8;     // folder never opened (scan stopped early)
+        public const byte FlagPartial = 8;     // folder never opened or not read to the end (scan stopped early)
         public const byte FileRemoved = 1;
         public const byte FileCloud = 2;
 

@@ -118,14 +118,14 @@ namespace LanmeLio.Space
             public readonly int[] CatCount = new int[Cat.Count];
             public long OwnSize, OwnAlloc, SmallSize;
             public int OwnFiles, SmallCount, Links;
-            public bool Unreadable;
+            public bool Unreadable, Partial;
 
             public void Reset()
             {
                 Dirs.Clear(); DirCtx.Clear();
                 FNames.Clear(); FSizes.Clear(); FAllocs.Clear(); FTimes.Clear(); FCats.Clear(); FFlags.Clear();
                 Array.Clear(CatSize, 0, CatSize.Length); Array.Clear(CatCount, 0, CatCount.Length);
-                OwnSize = OwnAlloc = SmallSize = 0; OwnFiles = SmallCount = Links = 0; Unreadable = false;
+                OwnSize = OwnAlloc = SmallSize = 0; OwnFiles = SmallCount = Links = 0; Unreadable = Partial = false;
             }
         }
 
@@ -178,7 +178,7 @@ namespace LanmeLio.Space
             {
                 do
                 {
-                    if (cancel) break;
+                    if (cancel) { l.Partial = true; break; }
                     string name = fd.Name;
                     if (name == "." || name == "..") continue;
                     uint attr = fd.Attributes;
@@ -242,6 +242,7 @@ namespace LanmeLio.Space
                 var t = tree;
                 int d = w.Index;
                 if (l.Unreadable) { t.DFlags[d] |= ScanTree.FlagUnreadable; t.Unreadable++; }
+                if (l.Partial) t.DFlags[d] |= ScanTree.FlagPartial;
                 t.SkippedLinks += l.Links;
 
                 t.DOwnSize[d] = l.OwnSize;
