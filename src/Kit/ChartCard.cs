@@ -478,7 +478,7 @@ namespace LanmeLio.Kit
             else
             {
                 primary.Location = new Point(x, y);
-                secondary.Location = new Point(x + primary.Width + T.S(8), y);
+                secondary.Location = new Point(primary.Visible ? x + primary.Width + T.S(8) : x, y);
             }
         }
 

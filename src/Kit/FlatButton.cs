@@ -49,7 +49,17 @@ namespace LanmeLio.Kit
             set { compact = value; Size = PreferredButtonSize(); Invalidate(); }
         }
 
-        public ButtonKind Kind { get { return kind; } set { kind = value; Invalidate(); } }
+        public ButtonKind Kind
+        {
+            get { return kind; }
+            set
+            {
+                kind = value;
+                AccessibleRole = kind == ButtonKind.Link ? AccessibleRole.Link : AccessibleRole.PushButton;
+                Size = PreferredButtonSize();
+                Invalidate();
+            }
+        }
         public string Glyph { get { return glyph; } set { glyph = value; Size = PreferredButtonSize(); Invalidate(); } }
 
         public void SetTheme(Theme t) { theme = t; Size = PreferredButtonSize(); Invalidate(); }
