@@ -4,15 +4,13 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
-using LanmeLio.Space;
 
 namespace LanmeLio.Space
 {
     /// <summary>
-    /// Findet doppelte Dateien: zuerst nach Groesse, dann ueber einen Hash der
-    /// ersten 64 KB, zuletzt ueber einen Hash des ganzen Inhalts.
-    /// Kleine, geschuetzte und Reparse-Dateien sowie generierte und
-    /// AppData-Verzeichnisse (ausser ProgramData) werden uebersprungen.
+    /// Finds duplicate files: first by size, then by a hash of the first 64 KB, last by a
+    /// hash of the whole content. Small, removed and cloud files are skipped, and so are
+    /// system folders and app folders outside ProgramData.
     /// </summary>
     sealed class DuplicateFinder
     {
@@ -33,14 +31,14 @@ namespace LanmeLio.Space
 
         public static bool Excluded(ScanTree t, int f)
         {
-            // Either of the two low flag bits excludes the file.
-            if ((t.FFlags[f] & 3) != 0) return true;
+            // A removed file or one whose data is in the cloud is excluded.
+            if ((t.FFlags[f] & (ScanTree.FileRemoved | ScanTree.FileCloud)) != 0) return true;
             if (t.FSize[f] < MinSize) return true;
             int d = t.FDir[f];
-            // Directory context 1 is always excluded. Context 2 is excluded only outside a
+            // The system context is always excluded. The apps context is excluded only outside a
             // top-level ProgramData.
-            return t.DCtx[d] == 1
-                || (t.DCtx[d] == 2 && !IsProgramData(t, d));
+            return t.DCtx[d] == Cat.CtxSystem
+                || (t.DCtx[d] == Cat.CtxApps && !IsProgramData(t, d));
         }
 
         static bool IsProgramData(ScanTree t, int d)
