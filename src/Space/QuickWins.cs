@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using LanmeLio.Kit;
 
 namespace LanmeLio.Space
 {
@@ -28,7 +27,7 @@ namespace LanmeLio.Space
             Win32.QuietErrors();
             QuickWinsResult r = new QuickWinsResult();
 
-            long bytes;
+            long files;
             List<string> temp = new List<string>();
             string t = Path.GetTempPath();
             if (!string.IsNullOrEmpty(t)) temp.Add(t.TrimEnd('\\'));
@@ -37,8 +36,8 @@ namespace LanmeLio.Space
             long tempBytes = 0, tempFiles = 0;
             foreach (string path in temp)
             {
-                tempBytes += FolderSize(path, out bytes, null);
-                tempFiles += bytes;
+                tempBytes += FolderSize(path, out files, null);
+                tempFiles += files;
             }
             r.TempBytes = tempBytes; r.TempFiles = tempFiles;
 
@@ -51,7 +50,7 @@ namespace LanmeLio.Space
             if (Directory.Exists(r.Downloads))
             {
                 DateTime old = DateTime.Now.AddDays(-InstallerAgeDays);
-                r.DownloadsBytes = FolderSize(r.Downloads, out bytes, delegate(string path, string name, long size, DateTime time)
+                r.DownloadsBytes = FolderSize(r.Downloads, out files, delegate(string path, string name, long size, DateTime time)
                 {
                     string ext = Cat.Ext(name);
                     if ((ext == "exe" || ext == "msi") && time < old && time > DateTime.MinValue)
@@ -60,7 +59,7 @@ namespace LanmeLio.Space
                         r.InstallerBytes += size;
                     }
                 });
-                r.DownloadsFiles = bytes;
+                r.DownloadsFiles = files;
                 r.Installers.Sort((a, b) => b.Size.CompareTo(a.Size));
             }
             return r;
@@ -79,7 +78,8 @@ namespace LanmeLio.Space
             {
                 string dir = stack.Pop();
                 Win32.FindData d;
-                IntPtr h = Win32.FindFirstFileExW(Win32.Combine(dir, "*"), 1, out d, 0, IntPtr.Zero, 2);
+                IntPtr h = Win32.FindFirstFileExW(Win32.Combine(dir, "*"), Win32.FindExInfoBasic, out d,
+                                                  Win32.FindExSearchNameMatch, IntPtr.Zero, Win32.FindFirstExLarge);
                 if (h == Win32.InvalidHandle) continue;
                 try
                 {
@@ -87,8 +87,8 @@ namespace LanmeLio.Space
                     {
                         string name = d.Name;
                         if (name == "." || name == "..") continue;
-                        if ((d.Attributes & 0x400) != 0 && (d.Reserved0 & 0x20000000) != 0) continue;
-                        if ((d.Attributes & 0x10) != 0) stack.Push(Win32.Combine(dir, name));
+                        if ((d.Attributes & Win32.ReparsePoint) != 0 && (d.Reserved0 & Win32.ReparseTagNameSurrogate) != 0) continue;
+                        if ((d.Attributes & Win32.Directory) != 0) stack.Push(Win32.Combine(dir, name));
                         else
                         {
                             long size = ((long)d.SizeHigh << 32) | d.SizeLow;
