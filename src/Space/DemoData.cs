@@ -29,7 +29,7 @@ namespace LanmeLio.Space
             /// Small() overwrites this on every call, so a folder's small-file category is the one
             /// from the last call.
             /// </summary>
-            public byte SmallCat = 8;
+            public byte SmallCat = Cat.Other;
             public bool Unreadable;
         }
 
@@ -58,17 +58,17 @@ namespace LanmeLio.Space
             Node root = new Node { Name = @"C:\" };
             Node users = D(root, "Users");
             Node pub = D(users, "Public");
-            Small(pub, 840, (long)(0.21 * GB), 8);
+            Small(pub, 840, (long)(0.21 * GB), Cat.Other);
 
             Node sam = D(users, "Sam");
-            Small(sam, 120, (long)(0.04 * GB), 8);
+            Small(sam, 120, (long)(0.04 * GB), Cat.Other);
 
             Node video = D(sam, "Videos");
             Node gopro = D(video, "GoPro 2024");
             F(gopro, "GX010231.MP4", 4012345678L, 410);
             Fill(gopro, "GX01{0:0000}.MP4", (long)(41.5 * GB), (long)(2.4 * GB), (long)(4.0 * GB), 380, 520, 232);
             Fill(gopro, "GL01{0:0000}.LRV", (long)(3.9 * GB), (long)(90 * MB), (long)(280 * MB), 380, 520, 232);
-            Small(gopro, 60, (long)(0.018 * GB), 1);
+            Small(gopro, 60, (long)(0.018 * GB), Cat.Photos);
 
             Node family = D(video, "Family");
             Node summer = D(family, "Summer 2023");
@@ -121,7 +121,7 @@ namespace LanmeLio.Space
             F(dl, "wedding-highlights.mp4", 1604551872L, 880);
             F(dl, "Router-Manual.pdf", 12582912L, 900);
             F(dl, "Tax-Return-2024.pdf", 3145728L, 220);
-            Small(dl, 1830, 2480000000L, 3);
+            Small(dl, 1830, 2480000000L, Cat.Documents);
 
             Node dlCourse = D(dl, "Course videos");
             Fill(dlCourse, "Lesson {0:00}.mp4", (long)(6.2 * GB), (long)(150 * MB), (long)(420 * MB), 200, 260, 1);
@@ -148,7 +148,7 @@ namespace LanmeLio.Space
                 rollFiles.Add(f);
                 rollLeft -= f.Size;
             }
-            Small(roll, 320, (long)(0.07 * GB), 1);
+            Small(roll, 320, (long)(0.07 * GB), Cat.Photos);
             // a backup copy of part of the roll
             Node backup = D(pics, "Phone backup 2022");
             long copied = (long)(2.5 * GB);
@@ -165,7 +165,7 @@ namespace LanmeLio.Space
 
             Node shots = D(pics, "Screenshots");
             Fill(shots, "Screenshot {0:0000}.png", (long)(1.0 * GB), (long)(0.4 * MB), (long)(2.6 * MB), 5, 900, 1);
-            Small(shots, 210, (long)(0.2 * GB), 1);
+            Small(shots, 210, (long)(0.2 * GB), Cat.Photos);
 
             Node edits = D(pics, "Edits");
             Fill(edits, "Edit {0:000}.psd", (long)(6.8 * GB), (long)(90 * MB), (long)(420 * MB), 30, 700, 1);
@@ -175,7 +175,7 @@ namespace LanmeLio.Space
             Fill(work, "Report {0:000}.pdf", (long)(1.1 * GB), (long)(2 * MB), (long)(40 * MB), 10, 800, 1);
             Fill(work, "Budget {0:00}.xlsx", (long)(0.5 * GB), (long)(1 * MB), (long)(18 * MB), 10, 800, 1);
             Fill(work, "Slides {0:00}.pptx", (long)(600 * MB), (long)(8 * MB), (long)(60 * MB), 10, 800, 1);
-            Small(work, 2450, (long)(1.2 * GB), 3);
+            Small(work, 2450, (long)(1.2 * GB), Cat.Documents);
 
             Node outlook = D(docs, "Outlook Files");
             F(outlook, "archive.pst", 2903506944L, 30);
@@ -183,11 +183,11 @@ namespace LanmeLio.Space
 
             Node games = D(docs, "My Games");
             Fill(games, "save_{0:000}.sav", (long)(700 * MB), (long)(1 * MB), (long)(40 * MB), 3, 400, 1);
-            Small(games, 900, (long)(0.5 * GB), 6);
+            Small(games, 900, (long)(0.5 * GB), Cat.Games);
 
             Node scans = D(docs, "Scans");
             Fill(scans, "Scan {0:000}.pdf", (long)(1.3 * GB), (long)(1 * MB), (long)(30 * MB), 60, 1500, 1);
-            Small(docs, 380, (long)(0.19 * GB), 3);
+            Small(docs, 380, (long)(0.19 * GB), Cat.Documents);
 
             Node music = D(sam, "Music");
             Node lib = D(music, "Library");
@@ -211,33 +211,33 @@ namespace LanmeLio.Space
             Node desktop = D(sam, "Desktop");
             F(desktop, "project-final.mp4", 1812004551L, 60);
             F(desktop, "old-laptop-backup.zip", 3221225472L, 410);
-            Small(desktop, 160, (long)(0.98 * GB), 3);
+            Small(desktop, 160, (long)(0.98 * GB), Cat.Documents);
 
             // AppData — caches, dev debris, crash dumps, a virtual disk
             Node appdata = D(sam, "AppData");
             Node local = D(appdata, "Local");
             Node packages = D(local, "Packages");
-            Small(packages, 41200, (long)(5.1 * GB), 8);
+            Small(packages, 41200, (long)(5.1 * GB), Cat.Other);
             Fill(packages, "cache-{0:000}.dat", (long)(0.9 * GB), (long)(70 * MB), (long)(160 * MB), 2, 90, 1);
             Node atemp = D(local, "Temp");
-            Small(atemp, 9120, (long)(2.4 * GB), 8);
+            Small(atemp, 9120, (long)(2.4 * GB), Cat.Other);
             Fill(atemp, "tmp{0:0000}.tmp", (long)(0.8 * GB), (long)(70 * MB), (long)(300 * MB), 2, 200, 1);
             Node cache = D(D(D(D(local, "BrowserData"), "User Data"), "Default"), "Cache");
-            Small(cache, 23800, (long)(4.5 * GB), 8);
+            Small(cache, 23800, (long)(4.5 * GB), Cat.Other);
             Node vdisk = D(local, "VirtualDisks");
             F(vdisk, "dev-env.vhdx", 8402558976L, 2);
             Node crash = D(local, "CrashDumps");
             Fill(crash, "app.exe.{0:0000}.dmp", (long)(0.9 * GB), (long)(120 * MB), (long)(300 * MB), 20, 300, 1);
             Node prog = D(local, "Programs");
-            Small(prog, 18300, (long)(2.1 * GB), 5);
+            Small(prog, 18300, (long)(2.1 * GB), Cat.Apps);
             Fill(prog, "app-{0:00}.dll", (long)(0.8 * GB), (long)(60 * MB), (long)(150 * MB), 20, 300, 1);
             Node roaming = D(appdata, "Roaming");
             Node chatApp = D(roaming, "ChatApp");
-            Small(chatApp, 6100, (long)(1.6 * GB), 8);
+            Small(chatApp, 6100, (long)(1.6 * GB), Cat.Other);
             Fill(chatApp, "media-cache-{0:00}.bin", (long)(0.5 * GB), (long)(40 * MB), (long)(120 * MB), 1, 60, 1);
-            Small(roaming, 4200, (long)(0.6 * GB), 8);
-            Small(D(appdata, "LocalLow"), 900, (long)(0.19 * GB), 8);
-            Small(local, 15200, (long)(1.31 * GB), 8);
+            Small(roaming, 4200, (long)(0.6 * GB), Cat.Other);
+            Small(D(appdata, "LocalLow"), 900, (long)(0.19 * GB), Cat.Other);
+            Small(local, 15200, (long)(1.31 * GB), Cat.Other);
 
             // games
             Node common = D(D(D(root, "Games"), "SteamLibrary"), "steamapps");
@@ -246,22 +246,22 @@ namespace LanmeLio.Space
             GameDir(commonDir, "Rally Horizon 5", (long)(24.0 * GB));
             GameDir(commonDir, "Dungeon Tactics", (long)(9.0 * GB));
             GameDir(commonDir, "Pixel Farm", (long)(1.6 * GB));
-            Small(D(common, "shadercache"), 3400, (long)(1.4 * GB), 6);
+            Small(D(common, "shadercache"), 3400, (long)(1.4 * GB), Cat.Games);
             Node downloading = D(common, "downloading");
             Fill(downloading, "chunk_{0:000}.tmp", (long)(2.0 * GB), (long)(100 * MB), (long)(400 * MB), 1, 2, 1);
 
             // system
             Node windows = D(root, "Windows");
-            Small(D(windows, "WinSxS"), 98400, (long)(9.8 * GB), 7);
-            Small(D(windows, "System32"), 21300, (long)(6.2 * GB), 7);
+            Small(D(windows, "WinSxS"), 98400, (long)(9.8 * GB), Cat.System);
+            Small(D(windows, "System32"), 21300, (long)(6.2 * GB), Cat.System);
             Node installer = D(windows, "Installer");
             // Hex-numbered names starting at 0x1001, giving "01001.msi", "01002.msi" and so on.
             Fill(installer, "{0:x5}.msi", (long)(3.5 * GB), (long)(20 * MB), (long)(400 * MB), 100, 900, 0x1001);
-            Small(installer, 1200, (long)(0.6 * GB), 7);
-            Small(D(windows, "SoftwareDistribution"), 3800, (long)(3.4 * GB), 7);
-            Small(D(windows, "Temp"), 640, (long)(0.8 * GB), 7);
-            Small(D(windows, "Fonts"), 1100, (long)(0.6 * GB), 7);
-            Small(windows, 31000, (long)(4.2 * GB), 7);
+            Small(installer, 1200, (long)(0.6 * GB), Cat.System);
+            Small(D(windows, "SoftwareDistribution"), 3800, (long)(3.4 * GB), Cat.System);
+            Small(D(windows, "Temp"), 640, (long)(0.8 * GB), Cat.System);
+            Small(D(windows, "Fonts"), 1100, (long)(0.6 * GB), Cat.System);
+            Small(windows, 31000, (long)(4.2 * GB), Cat.System);
 
             Node pf = D(root, "Program Files");
             AppDir(pf, "Office Suite", (long)(4.2 * GB));
@@ -279,9 +279,9 @@ namespace LanmeLio.Space
             Node pd = D(root, "ProgramData");
             Node pkg = D(pd, "Package Cache");
             Fill(pkg, "setup_{0:000}.exe", (long)(3.0 * GB), (long)(30 * MB), (long)(300 * MB), 100, 900, 1);
-            Small(pkg, 300, (long)(0.4 * GB), 5);
+            Small(pkg, 300, (long)(0.4 * GB), Cat.Apps);
             AppDir(pd, "Security Suite", (long)(1.8 * GB));
-            Small(pd, 12400, (long)(1.8 * GB), 8);
+            Small(pd, 12400, (long)(1.8 * GB), Cat.Other);
 
             F(root, "pagefile.sys", 8589934592L, 1);
             F(root, "hiberfil.sys", 6417547264L, 1);
@@ -290,7 +290,7 @@ namespace LanmeLio.Space
             // The folder is only flagged. It gets no files, so it adds nothing to any size.
             sysInfo.Unreadable = true;
             Node recycle = D(root, "$Recycle.Bin");
-            Small(recycle, 418, (long)(2.3 * GB), 8);
+            Small(recycle, 418, (long)(2.3 * GB), Cat.Other);
 
             ScanTree t = Convert(root);
             t.IsDemo = true;
@@ -359,7 +359,7 @@ namespace LanmeLio.Space
             Node movies = D(content, "Movies");
             Fill(movies, "cinematic_{0:00}.bk2", (long)(total * 0.08), (long)(0.2 * GB), (long)(0.9 * GB), 40, 300, 1);
             Fill(g, "{0}.dll", (long)(total * 0.03), (long)(20 * MB), (long)(120 * MB), 40, 300, 100);
-            Small(g, 2400, (long)(total * 0.07), 6);
+            Small(g, 2400, (long)(total * 0.07), Cat.Games);
         }
 
         private static void AppDir(Node parent, string name, long total)
@@ -369,7 +369,7 @@ namespace LanmeLio.Space
             Fill(a, "module{0:00}.dll", (long)(total * 0.55), (long)(15 * MB), (long)(160 * MB), 30, 400, 1);
             F(a, name.Replace(" ", "") + ".exe", (long)(total * 0.06), 60);
             // One small file per 220 kB of total, e.g. 4.2 GB gives 19,090 files.
-            Small(a, (int)(total / 220000), (long)(total * 0.39), 5);
+            Small(a, (int)(total / 220000), (long)(total * 0.39), Cat.Apps);
         }
 
         private static ScanTree Convert(Node root)
@@ -400,8 +400,8 @@ namespace LanmeLio.Space
             // A folder's files are added before any child is visited, so each folder's files form
             // one contiguous range starting here.
             int first = t.FileCount;
-            long[] sz = new long[9];
-            int[] cnt = new int[9];
+            long[] sz = new long[Cat.Count];
+            int[] cnt = new int[Cat.Count];
             foreach (DFile f in n.Files)
             {
                 byte c = Cat.Of(f.Name, ctx);
@@ -420,7 +420,7 @@ namespace LanmeLio.Space
             if (n.SmallCount > 0)
             {
                 // The folder context overrides the node's own small-file category.
-                byte c = ctx == 3 ? (byte)6 : ctx == 1 ? (byte)7 : n.SmallCat;
+                byte c = ctx == Cat.CtxGames ? Cat.Games : ctx == Cat.CtxSystem ? Cat.System : n.SmallCat;
                 t.DSmallSize[d] = n.SmallSize; t.DSmallCount[d] = n.SmallCount;
                 // Small files are charged size plus 2048 bytes each, half of the 4096 cluster used
                 // above. Example: 840 files add 1,720,320 bytes of slack.
@@ -428,7 +428,7 @@ namespace LanmeLio.Space
                 sz[c] += n.SmallSize; cnt[c] += n.SmallCount;
             }
             t.SetCats(d, sz, cnt);
-            if (n.Unreadable) t.DFlags[d] |= 1;
+            if (n.Unreadable) t.DFlags[d] |= ScanTree.FlagUnreadable;
 
             // All children are registered before any recursion, so siblings take consecutive
             // indices firstChild..firstChild+count-1. Recursing inside this loop would put
@@ -455,7 +455,6 @@ namespace LanmeLio.Space
         public static QuickWinsResult QuickWins(ScanTree t)
         {
             QuickWinsResult r = new QuickWinsResult();
-            DateTime now = Today;
 
             // These paths must match the names built in Build, or the pick comes back as zero.
             int userTemp = t.FindDir(@"C:\Users\Sam\AppData\Local\Temp");
@@ -473,7 +472,7 @@ namespace LanmeLio.Space
             r.DownloadsFiles = dl >= 0 ? t.DFiles[dl] : 0;
             if (dl >= 0)
             {
-                DateTime cut = now.AddDays(-30);
+                DateTime cut = Today.AddDays(-30);
                 // Only files directly in Downloads are checked. Subfolders such as Course videos
                 // are not.
                 for (int i = t.DFirstFile[dl]; i < t.DFirstFile[dl] + t.DFileCount[dl]; i++)
