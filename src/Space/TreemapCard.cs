@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Drawing.Text;
 using System.Globalization;
-using System.IO;
-using System.Management;
 using System.Windows.Forms;
 using LanmeLio.Kit;
-using Microsoft.Win32;
 
 namespace LanmeLio.Space {
   /* The squarified treemap. One picture for the whole drive: every tile's area is its size,
@@ -114,7 +110,7 @@ namespace LanmeLio.Space {
     List<int> LegendCats() {
       List<int> cats = new List<int>();
       if (tree == null) return cats;
-      for (int c = 0; c < 9; c++) if (tree.CatSize[c] > 0) cats.Add(c);
+      for (int c = 0; c < Cat.Count; c++) if (tree.CatSize[c] > 0) cats.Add(c);
       return cats;
     }
     int LegendHeight(int inner) {
@@ -159,7 +155,7 @@ namespace LanmeLio.Space {
         if (tree.DirAlive(i) && tree.DSize[i] > 0) items.Add(new Entry { W = tree.DSize[i], Kind = KindDirLeaf, Index = i });
       int ff = tree.DFirstFile[dir], fn = tree.DFileCount[dir];
       for (int i = ff; i < ff + fn && i < tree.FileCount; i++)
-        if ((tree.FFlags[i] & 1) == 0 && tree.FSize[i] > 0)
+        if ((tree.FFlags[i] & ScanTree.FileRemoved) == 0 && tree.FSize[i] > 0)
           items.Add(new Entry { W = tree.FSize[i], Kind = KindFile, Index = i });
       // The unlisted-space tile appears only on the root view.
       if (depth == 0 && dir == 0 && hiddenBytes > 0)
