@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Management;
 using LanmeLio.Kit;
 
 namespace LanmeLio.Space
@@ -25,7 +24,7 @@ namespace LanmeLio.Space
         /// <summary>
         /// A zero or negative Total gives 0 instead of a division by zero.
         /// </summary>
-        public double UsedFraction { get { return Total <= 0 ? 0 : (double)Used / (double)Total; } }
+        public double UsedFraction { get { return Total <= 0 ? 0 : (double)Used / Total; } }
         /// <summary>
         /// Turns "C:\" into "C:".
         /// </summary>
@@ -36,13 +35,13 @@ namespace LanmeLio.Space
     {
         public static List<DriveSummary> List()
         {
-            List<DriveSummary> out2 = new List<DriveSummary>();
+            List<DriveSummary> result = new List<DriveSummary>();
             // Falls back to C:\ when no root comes back.
             string systemRoot = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? @"C:\";
             DriveInfo[] all;
             try { all = DriveInfo.GetDrives(); }
-            catch (IOException) { return out2; }
-            catch (UnauthorizedAccessException) { return out2; }
+            catch (IOException) { return result; }
+            catch (UnauthorizedAccessException) { return result; }
 
             foreach (DriveInfo d in all)
             {
@@ -64,18 +63,18 @@ namespace LanmeLio.Space
                     };
                     // Drives that report no capacity are left out.
                     if (s.Total <= 0) continue;
-                    out2.Add(s);
+                    result.Add(s);
                 }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
             }
             // The system drive comes first, then the rest by root, ignoring case.
-            out2.Sort(delegate(DriveSummary a, DriveSummary b)
+            result.Sort(delegate(DriveSummary a, DriveSummary b)
             {
                 if (a.IsSystem != b.IsSystem) return a.IsSystem ? -1 : 1;
                 return string.Compare(a.Root, b.Root, StringComparison.OrdinalIgnoreCase);
             });
-            return out2;
+            return result;
         }
 
         public static DriveSummary ForPath(string path)
@@ -95,10 +94,10 @@ namespace LanmeLio.Space
         // Drive letter to whatever the disk says about itself
         public static Dictionary<string, DiskSpec> Specs()
         {
-            Dictionary<string, DiskSpec> out2 = new Dictionary<string, DiskSpec>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, DiskSpec> result = new Dictionary<string, DiskSpec>(StringComparer.OrdinalIgnoreCase);
             List<Dictionary<string, object>> partitions = Wmi.Query(@"root\Microsoft\Windows\Storage", "SELECT DiskNumber, DriveLetter FROM MSFT_Partition", 10000);
             // With no partitions nothing can be keyed by letter, so the disk query is skipped.
-            if (partitions.Count == 0) return out2;
+            if (partitions.Count == 0) return result;
             List<Dictionary<string, object>> disks = Wmi.Query(@"root\Microsoft\Windows\Storage", "SELECT DeviceId, BusType, MediaType, Size FROM MSFT_PhysicalDisk", 10000);
             Dictionary<string, DiskSpec> byDisk = new Dictionary<string, DiskSpec>();
             foreach (Dictionary<string, object> d in disks)
@@ -128,9 +127,9 @@ namespace LanmeLio.Space
                 DiskSpec s;
                 // DiskNumber is matched against DeviceId as text. If several partitions share a
                 // letter, the last one wins.
-                if (num != null && byDisk.TryGetValue(num, out s)) out2[letter.Substring(0, 1)] = s;
+                if (num != null && byDisk.TryGetValue(num, out s)) result[letter.Substring(0, 1)] = s;
             }
-            return out2;
+            return result;
         }
 
         // Sizes manufacturers actually sell, binary or GB.
