@@ -234,7 +234,7 @@ namespace LanmeLio.Kit
     internal sealed class ProgressCard : CardBase
     {
         private readonly List<FlatButton> buttons = new List<FlatButton>();
-        private readonly System.Windows.Forms.Timer spin;
+        private readonly Timer spin;
         private float angle;
         private string status;
         private string detail;
@@ -248,7 +248,7 @@ namespace LanmeLio.Kit
         public ProgressCard(Theme t, string title) : base(t)
         {
             Title = title;
-            spin = new System.Windows.Forms.Timer { Interval = 50 };
+            spin = new Timer { Interval = 50 };
             // The spinner turns 18 degrees every 50 ms, so 20 ticks make one full turn per second.
             spin.Tick += delegate { angle = (angle + 18f) % 360f; Invalidate(); };
         }
@@ -265,7 +265,7 @@ namespace LanmeLio.Kit
             Invalidate();
         }
 
-        public FlatButton AddAction(string text, ButtonKind kind, string glyph, System.Action onClick)
+        public FlatButton AddAction(string text, ButtonKind kind, string glyph, Action onClick)
         {
             FlatButton b = new FlatButton(T, text, kind, glyph);
             b.Click += delegate { if (onClick != null) onClick(); };
@@ -500,7 +500,7 @@ namespace LanmeLio.Kit
     internal sealed class MessageCard : CardBase
     {
         private readonly List<FlatButton> buttons = new List<FlatButton>();
-        private readonly System.Windows.Forms.Timer spin;
+        private readonly Timer spin;
         private float angle;
         private string heading;
         private string body;
@@ -509,7 +509,7 @@ namespace LanmeLio.Kit
 
         public MessageCard(Theme t) : base(t)
         {
-            spin = new System.Windows.Forms.Timer { Interval = 50 };
+            spin = new Timer { Interval = 50 };
             spin.Tick += delegate { angle = (angle + 18f) % 360f; Invalidate(); };
         }
 
@@ -526,7 +526,7 @@ namespace LanmeLio.Kit
             Invalidate();
         }
 
-        public FlatButton AddAction(string text, ButtonKind kind, string glyph, System.Action onClick)
+        public FlatButton AddAction(string text, ButtonKind kind, string glyph, Action onClick)
         {
             FlatButton b = new FlatButton(T, text, kind, glyph);
             b.Click += delegate { if (onClick != null) onClick(); };

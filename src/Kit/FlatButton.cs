@@ -39,7 +39,7 @@ namespace LanmeLio.Kit
             BackColor = Palette.Card;
             // The size depends on theme, kind, glyph and Text, so it is computed only after all
             // four are set.
-            this.Size = PreferredButtonSize();
+            Size = PreferredButtonSize();
         }
 
         public bool Compact
@@ -73,9 +73,7 @@ namespace LanmeLio.Kit
             int pad = kind == ButtonKind.Link ? theme.S(6) : theme.S(compact ? 12 : 15);
             // With no text the button is an h-by-h square, whether or not it has a glyph.
             if (string.IsNullOrEmpty(Text)) return new Size(h, h);
-            int w;
-            Size ts = Ui.Measure(Text, theme.Button);
-            w = ts.Width + pad * 2;
+            int w = Ui.Measure(Text, theme.Button).Width + pad * 2;
             // Example at 96 dpi: 80-wide text in a compact Secondary button with a 16-wide glyph
             // gives 80 + 24 + 16 + 7 = 127.
             if (HasGlyph) w += Ui.Measure(glyph, theme.Icons).Width + theme.S(7);

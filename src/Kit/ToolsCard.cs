@@ -39,7 +39,7 @@ namespace LanmeLio.Kit
             // The glyph is drawn only when an icon font was found (see FlatButton.HasGlyph).
             allButton = new FlatButton(t, "All free apps", ButtonKind.Link, "\uE774");
             allButton.Compact = true;
-            allButton.Click += (s2, e2) => Links.Open(owner, AppInfo.SiteUrl("/apps"));
+            allButton.Click += (s, e) => Links.Open(owner, AppInfo.SiteUrl("/apps"));
             AddButton(allButton);
             foreach (var a in apps)
             {
@@ -47,7 +47,7 @@ namespace LanmeLio.Kit
                 b.Compact = true;
                 var captured = a;
                 // Each handler opens the site path of its own tile's app.
-                b.Click += (s2, e2) => Links.Open(owner, AppInfo.SiteUrl(captured.SitePath));
+                b.Click += (s, e) => Links.Open(owner, AppInfo.SiteUrl(captured.SitePath));
                 AddButton(b);
                 // buttons[i] belongs to apps[i]; LayoutChildren pairs them by index.
                 buttons.Add(b);

@@ -40,7 +40,7 @@ namespace LanmeLio.Space
             try { return CheckCore(path, demo, out reason); }
             catch (ArgumentException) { }
             catch (PathTooLongException) { }
-            catch (System.NotSupportedException) { }
+            catch (NotSupportedException) { }
             reason = "This path can't be checked safely. Open the folder in File Explorer and remove it there.";
             return Risk.Block;
         }
